@@ -1,4 +1,5 @@
 using Microsoft.Win32;
+using StaticClass;
 using EldeVel;
 using System;
 using System.Collections.Generic;

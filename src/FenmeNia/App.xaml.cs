@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace FenmeNia
+{
+    public partial class App : Application
+    {
+    }
+}
