@@ -29,9 +29,9 @@ typedef struct {
 } reply_t;
 
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
-static uint16_t device_vid = 0x33C3, device_pid = 0x0E02;
-static char device_product[64] = "P13";
-static char device_firmware[64] = "PELRAVEL_P13_v10";
+/* Set from the environment whenever a handle opens. */
+static uint16_t device_vid, device_pid;
+static char device_product[64], device_firmware[64];
 static int open_handles = 0;
 static reply_t queue[QUEUE_SIZE];
 static int queue_head = 0, queue_count = 0;
