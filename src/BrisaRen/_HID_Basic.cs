@@ -76,6 +76,7 @@ namespace BrisaRen
             int size = 102400;
             StringBuilder buffer = new StringBuilder(size);
             string[] ret_str_list = new string[GetAllDevicesID(buffer, buffer.Capacity)];
+            if (ret_str_list.Length == 0) return ret_str_list;
             string[] devices = buffer.ToString().Split('|');
 
             return devices;

@@ -327,7 +327,9 @@ namespace EldeVel
                 {
                     if (!task.Wait(mutexMaxRunTime,token))
                     {
+                        // 未開始的操作取消；已開始的原生呼叫須等它結束，結果才不會遺失
                         cts.Cancel();
+                        Task.WaitAny(task);
                     }
                 }
                 finally
@@ -372,6 +374,7 @@ namespace EldeVel
                     else
                     {
                         cts.Cancel();
+                        Task.WaitAny(task);
                         throw new TimeoutException("操作執行超過 1 秒，已中斷執行。");
                     }
                 }

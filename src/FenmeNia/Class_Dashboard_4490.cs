@@ -592,7 +592,7 @@ namespace FenmeNia
 
 
             result = HMI_SendFileNode(3, "HMI_FW_Setting.ini");
-            result = HMI_StartSendData(file_name_en, 3);
+            result = result && HMI_StartSendData(file_name_en, 3);
 
 
             if (!result) return false;
@@ -608,7 +608,7 @@ namespace FenmeNia
 
 
             result = HMI_SendFileNode(3, "HMI_FW_Mode.ini");
-            result = HMI_StartSendData(file_name_en, 3);
+            result = result && HMI_StartSendData(file_name_en, 3);
 
 
             if (!result) return false;
@@ -641,6 +641,7 @@ namespace FenmeNia
                 //as winAPI overlapped read/write
                 HID_Basic.WriteDeviceOutput_Overlapped(devHandle, cmdPtr, (ushort)cmdPtr.Length);
                 HID_Basic.ReadDeviceInput_Overlapped(devHandle, cmdPtr, (ushort)cmdPtr.Length);
+                HID_Basic.CloseDevice(devHandle);
             }
         }
 
@@ -734,17 +735,13 @@ namespace FenmeNia
             {
                 lock (Lock_DynamicPng)
                 {
-                    FileStream reader = File.Open(fileName, 
-                        FileMode.Open, FileAccess.Read, FileShare.Read);
-
-                    BinaryReader br = new BinaryReader(reader);
-
-
-                    fileLength      = Convert.ToInt32(reader.Length);
-                    fileBuffer      = br.ReadBytes(Convert.ToInt32(reader.Length));
-
-                    br.Close();
-                    reader.Close();
+                    using (FileStream reader = File.Open(fileName, 
+                        FileMode.Open, FileAccess.Read, FileShare.Read))
+                    using (BinaryReader br = new BinaryReader(reader))
+                    {
+                        fileLength      = Convert.ToInt32(reader.Length);
+                        fileBuffer      = br.ReadBytes(Convert.ToInt32(reader.Length));
+                    }
                 }
             }
             catch
@@ -780,7 +777,7 @@ namespace FenmeNia
                     if (result)
                     {
                         result = HMI_SendFileNode(fileLength, NodeName);
-                        result = HMI_StartSendData(fileBuffer, (uint)fileLength);
+                        result = result && HMI_StartSendData(fileBuffer, (uint)fileLength);
                     }
                 }
 
@@ -1128,19 +1125,19 @@ namespace FenmeNia
 
             // device descriptor string [Product]
             HID_Basic.GetProductString(device, buffer, (ulong)bufferLength);
-            Product = System.Text.Encoding.Unicode.GetString(buffer);
+            Product = System.Text.Encoding.Unicode.GetString(buffer).TrimEnd('\0');
 
             Array.Clear(buffer, 0, bufferLength);
             // device descriptor string [Manufacturer]
             HID_Basic.GetManufacturerString(device, buffer, (ulong)bufferLength);
-            Manufacturer = System.Text.Encoding.Unicode.GetString(buffer);
+            Manufacturer = System.Text.Encoding.Unicode.GetString(buffer).TrimEnd('\0');
 
 
             Array.Clear(buffer, 0, bufferLength);
             // device descriptor string [Serial Number]
             var result =
             HID_Basic.GetSerialNumberString(device, buffer, (ulong)bufferLength) == 1;
-            SerialNumber = System.Text.Encoding.Unicode.GetString(buffer);
+            SerialNumber = System.Text.Encoding.Unicode.GetString(buffer).TrimEnd('\0');
 
 
             return result;
@@ -1160,6 +1157,8 @@ namespace FenmeNia
             {
                 IsConnected_4490 = false;
                 IsControllable_4490 = false;
+                if (device != IntPtr.Zero) HID_Basic.CloseDevice(device);
+                device = IntPtr.Zero;
 
                 /* retry connect with multiply pid */
                 if (!IsDeviceConnect()) return;

@@ -85,6 +85,7 @@ namespace FenmeNia
                         return false;
                     }
                 }
+                CloseDevice();
             }
             return false;
         }
@@ -345,15 +346,12 @@ namespace FenmeNia
                 {
                     // 打开文件
 
-                    FileStream fs = File.Open(fileName, FileMode.Open, FileAccess.Read, FileShare.Read);
-                    BinaryReader brReader = new BinaryReader(fs);
-
-                    fileLength = Convert.ToInt32(fs.Length);
-                    fileBuffer = brReader.ReadBytes(Convert.ToInt32(fs.Length));
-
-
-                    brReader.Close();
-                    fs.Close();
+                    using (FileStream fs = File.Open(fileName, FileMode.Open, FileAccess.Read, FileShare.Read))
+                    using (BinaryReader brReader = new BinaryReader(fs))
+                    {
+                        fileLength = Convert.ToInt32(fs.Length);
+                        fileBuffer = brReader.ReadBytes(Convert.ToInt32(fs.Length));
+                    }
                 }
             }
             catch
@@ -407,7 +405,7 @@ namespace FenmeNia
                     if (transportLen > 0)
                     {
                         // 寫入設備
-                        P13_Write(buffer2, (ulong)buffer2.Length);
+                        if (!P13_Write(buffer2, (ulong)buffer2.Length)) { return false; }
                         // 短暫延遲以防過快傳送
                         Thread.Sleep(1);
                     }
@@ -457,7 +455,7 @@ namespace FenmeNia
 
                     Array.Copy(fileBuffer, bytesSent, buffer, 25, length);
 
-                    P13_Write(buffer, (ulong)buffer.Length);
+                    if (!P13_Write(buffer, (ulong)buffer.Length)) { return false; }
                     Thread.Sleep(1);
                     fileBlockID++;
                     bytesSent += length;
@@ -549,6 +547,7 @@ namespace FenmeNia
         public bool P13_Write(byte[] Data, ulong length)
         {
             bool ret;
+            ClearDataBuffer(); // 寫入前清掉舊回應，寫入後到的回應才不會被清掉
             ret = BrisaRen._HID_Basic.WriteDeviceOutput(device, Data, length) == 1;
             Thread.Sleep(DelayEachCommand);
             return ret;
@@ -574,13 +573,14 @@ namespace FenmeNia
         public bool protocol_format_write(string requestBuf)
         {
             bool ret = false;
+            byte[] requestBytes = Encoding.UTF8.GetBytes(requestBuf);
             ProtocolFormat.ProtocolBuffer requestBuffer = new ProtocolFormat.ProtocolBuffer
             {
                 buf = new byte[1024],
-                buf_len = (ushort)requestBuf.Length
+                buf_len = (ushort)requestBytes.Length
             };
 
-            Array.Copy(Encoding.UTF8.GetBytes(requestBuf), requestBuffer.buf, requestBuf.Length);
+            Array.Copy(requestBytes, requestBuffer.buf, requestBytes.Length);
 
             byte[] requestBuffer2 = new byte[2048];
             UInt32 ret2 = ProtocolFormat.protocol_format(ref requestBuffer, requestBuffer2, (uint)requestBuffer2.Length);
@@ -692,6 +692,7 @@ namespace FenmeNia
             if (Thread_ReadInput == null)
             {
                 Thread_ReadInput = new System.Threading.Thread(ReadInput);
+                Thread_ReadInput.IsBackground = true;
 
                 // 開始
                 Thread_ReadInput.Start();
@@ -730,7 +731,8 @@ namespace FenmeNia
                     {
                         nint devicePtr = device_Input;
                         string responseBuf = "";
-                        ret &= protocol_format_read_background(out responseBuf);
+                        ret = protocol_format_read_background(out responseBuf);
+                        if (!ret) { continue; }
                         AddInputDataToBuffer(responseBuf);
 
                         // 處理接收到的資料
@@ -785,8 +787,6 @@ namespace FenmeNia
         // 回資料或設定這兩種指令並等待
         public bool WaitForResponse(int ackNumber, out string packetStr, int timeoutMs = 3000)
         {
-            ClearDataBuffer();
-
             packetStr = "";
             Stopwatch sw = Stopwatch.StartNew();
 
@@ -855,7 +855,7 @@ namespace FenmeNia
             output.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
             output.StartInfo.RedirectStandardInput = true;
             output.StartInfo.RedirectStandardOutput = true;
-            output.StartInfo.RedirectStandardError = true;
+            output.StartInfo.RedirectStandardError = false;
 
             output.Start();
             string outputData = output.StandardOutput.ReadToEnd();
@@ -904,7 +904,7 @@ namespace FenmeNia
             output.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
             output.StartInfo.RedirectStandardInput = true;
             output.StartInfo.RedirectStandardOutput = true;
-            output.StartInfo.RedirectStandardError = true;
+            output.StartInfo.RedirectStandardError = false;
 
             output.Start();
             string outputData = output.StandardOutput.ReadToEnd();
@@ -948,7 +948,7 @@ namespace FenmeNia
             process.StartInfo.UseShellExecute = false;
             process.StartInfo.RedirectStandardInput = true;
             process.StartInfo.RedirectStandardOutput = true;
-            process.StartInfo.RedirectStandardError = true;
+            process.StartInfo.RedirectStandardError = false;
 
             process.Start();
             string outputData = process.StandardOutput.ReadToEnd();
@@ -982,7 +982,7 @@ namespace FenmeNia
             process.StartInfo.UseShellExecute = false;
             process.StartInfo.RedirectStandardInput = true;
             process.StartInfo.RedirectStandardOutput = true;
-            process.StartInfo.RedirectStandardError = true;
+            process.StartInfo.RedirectStandardError = false;
 
             process.Start();
             string outputData = process.StandardOutput.ReadToEnd();
@@ -1298,7 +1298,7 @@ namespace FenmeNia
                     httpRequest = $"POST {this.cmd} 1\r\n" +
                                   $"SeqNumber={this.SeqNumber}\r\n" +
                                   $"ContentType=json\r\n" +
-                                  $"ContentLength={jsonBody.Length}\r\n\r\n" +
+                                  $"ContentLength={Encoding.UTF8.GetByteCount(jsonBody)}\r\n\r\n" +
                                   $"{jsonBody}";
                 }
                 else

@@ -216,7 +216,6 @@ namespace FenmeNia
         /// </summary>
         private void Window_Closing(object sender, CancelEventArgs e)
         {
-            StopFWUpdateWorkerDetect();
             int indexV = Array.IndexOf<string>(pargs, "-v");
             int indexF = Array.IndexOf<string>(pargs, "-f");
             int indexT = Array.IndexOf<string>(pargs, "-t");
@@ -228,8 +227,9 @@ namespace FenmeNia
                 e.Cancel = true;
                 return;
             }
-            // The device handle is closed only after the busy check, so an update in progress
-            // keeps its device.
+            // Detection stops and the device handle is closed only after the busy check, so an
+            // update in progress keeps its device and its reconnects.
+            StopFWUpdateWorkerDetect();
             device_P13.CloseDevice();
 
             if (isGuiMode && IsFWUpdateSuccess_FW)
@@ -521,7 +521,7 @@ namespace FenmeNia
             CRegistry.SetKeyValue("", "LED Version", Current_Version_P13, Microsoft.Win32.RegistryValueKind.String);
 
             Version version = Assembly.GetExecutingAssembly().GetName().Version;
-            string revision = version.Major + "." + version.MajorRevision + "." + version.Minor + "." + version.MinorRevision.ToString("00");
+            string revision = version.Major + "." + version.Minor + "." + version.Build + "." + version.Revision.ToString("00");
             CRegistry.SetKeyValue("", "Tool Version", revision, Microsoft.Win32.RegistryValueKind.String);
         }
         #endregion
@@ -675,8 +675,8 @@ namespace FenmeNia
         #region Detect Work
         /// <summary>
         /// Polls once per second whether the opened handle still reports the expected vendor and
-        /// product IDs. Any failure or mismatch marks the device disconnected and retries Init, and
-        /// a successful Init runs the connect path again.
+        /// product IDs. Any failure or mismatch marks the device disconnected, closes its handles
+        /// and retries Init, and a successful Init runs the connect path again.
         /// </summary>
         private void DetectTask(object sender, DoWorkEventArgs e)
         {
@@ -704,6 +704,7 @@ namespace FenmeNia
                 if (!(HID_Basic.GetAttributes(device_P13.device, ref vID, ref pID, ref ver) == 0x01) || (vID != expectedVID) || (pID != expectedPID))
                 {
                     P13ConnectChanged(false);
+                    device_P13.CloseDevice();
                     if (device_P13.Init(0, IniModelName))
                     {
                         Thread.Sleep(10);

@@ -4,9 +4,14 @@
  * string and firmware string are read from the environment whenever a handle opens: ELDEVEL_VID and
  * ELDEVEL_PID in hex, ELDEVEL_PRODUCT and ELDEVEL_FIRMWARE (by default 33C3, 0E02, P13 and
  * PELRAVEL_P13_v10). A command frame written to it queues one reply, which can be read 50 ms
- * later; a file block frame is taken with no reply. Frames: 0x5A 0xA5, type (0x01 command, 0x02
- * file block), payload length (2 bytes, little-endian), payload, checksum (sum of the payload's
- * bytes modulo 256). Only the exports that the device steps call are here.
+ * later (status 400 when a body is not ContentLength bytes long); a "transport" command announces
+ * its fileSize, and the file block that completes the file queues a reply with AckNumber 255,
+ * status 200 when the blocks' data came to the announced size and 400 otherwise. ELDEVEL_DELAY_MS,
+ * when set, is how long opening a handle takes and how late a reply comes. Frames: 0x5A 0xA5, type
+ * (0x01 command, 0x02 file block), payload length (2 bytes, little-endian), payload, checksum (sum
+ * of the payload's bytes modulo 256); a file block's payload is id (1 byte), file_size and
+ * file_block_id (4 bytes each, little-endian), then the data. Only the exports that the device
+ * steps call are here.
  */
 #include <stdint.h>
 #include <stdio.h>
@@ -35,6 +40,7 @@ static char device_product[64], device_firmware[64];
 static int open_handles = 0;
 static reply_t queue[QUEUE_SIZE];
 static int queue_head = 0, queue_count = 0;
+static unsigned long announced_size = 0, received_size = 0;
 
 static long long now_ms(void)
 {
@@ -55,6 +61,12 @@ static uint16_t read_hex_setting(const char *name, uint16_t fallback)
     return env != NULL ? (uint16_t)strtoul(env, NULL, 16) : fallback;
 }
 
+static long delay_ms(long fallback)
+{
+    const char *env = getenv("ELDEVEL_DELAY_MS");
+    return env != NULL ? atol(env) : fallback;
+}
+
 static int is_open(void *handle)
 {
     return handle != NULL && ((handle_t *)handle)->open;
@@ -63,8 +75,11 @@ static int is_open(void *handle)
 void *openMyDevice_Read(uint16_t VID, uint16_t PID, uint16_t MI, uint16_t COL, uint16_t deviceNum)
 {
     handle_t *handle = NULL;
+    long delay = delay_ms(0);
+    struct timespec pause = { delay / 1000, delay % 1000 * 1000000 };
     (void)MI; (void)COL; (void)deviceNum;
 
+    nanosleep(&pause, NULL);
     pthread_mutex_lock(&lock);
     device_vid = read_hex_setting("ELDEVEL_VID", 0x33C3);
     device_pid = read_hex_setting("ELDEVEL_PID", 0x0E02);
@@ -86,7 +101,7 @@ int CloseDevice(void *DevHandle)
     if (is_open(DevHandle)) {
         ((handle_t *)DevHandle)->open = 0;
         if (--open_handles == 0)
-            queue_count = 0;
+            queue_count = received_size = 0;
     }
     pthread_mutex_unlock(&lock);
     return 1;
@@ -148,24 +163,52 @@ static void queue_reply(const char *text)
     memcpy(reply->frame + 5, text, length);
     reply->frame[5 + length] = checksum((const uint8_t *)text, length);
     reply->length = length + 6;
-    reply->due_ms = now_ms() + REPLY_DELAY_MS;
+    reply->due_ms = now_ms() + delay_ms(REPLY_DELAY_MS);
 }
 
-/* Answers "POST <cmd> 1\r\nSeqNumber=<n>..." with status 200 and AckNumber n + 1. */
+static void answer(int status, int ack, const char *json)
+{
+    char text[512];
+    snprintf(text, sizeof text, "1 %d\r\nAckNumber=%d\r\nContentType=json\r\nContentLength=%zu\r\n\r\n%s",
+             status, ack, strlen(json), json);
+    queue_reply(text);
+}
+
+/* Answers "POST <cmd> 1\r\nSeqNumber=<n>..." with AckNumber n + 1. */
 static void answer_command(const char *request)
 {
-    char cmd[32] = "", json[256], text[512];
+    char cmd[32] = "", json[256];
     const char *seq = strstr(request, "SeqNumber=");
+    const char *length = strstr(request, "ContentLength=");
+    const char *body = strstr(request, "\r\n\r\n");
+    const char *size = strstr(request, "\"fileSize\":");
+    int status = 200;
 
     if (sscanf(request, "POST %31s", cmd) != 1 || seq == NULL)
         return;
+    if (length != NULL && (body == NULL || strlen(body + 4) != strtoul(length + strlen("ContentLength="), NULL, 10)))
+        status = 400;
+    if (strcmp(cmd, "transport") == 0) {
+        announced_size = size != NULL ? strtoul(size + strlen("\"fileSize\":"), NULL, 10) : 0;
+        received_size = 0;
+    }
     if (strcmp(cmd, "conn") == 0)
         snprintf(json, sizeof json, "{\"Model\":\"%s\",\"Version\":{\"Firmware\":\"%s\"}}", device_product, device_firmware);
     else
         snprintf(json, sizeof json, "{\"state\":\"ready\",\"message\":\"\"}");
-    snprintf(text, sizeof text, "1 200\r\nAckNumber=%d\r\nContentType=json\r\nContentLength=%zu\r\n\r\n%s",
-             atoi(seq + strlen("SeqNumber=")) + 1, strlen(json), json);
-    queue_reply(text);
+    answer(status, atoi(seq + strlen("SeqNumber=")) + 1, json);
+}
+
+/* Counts a file block's data; the block that reaches its file_size answers for the whole file. */
+static void take_block(const uint8_t *payload, size_t length)
+{
+    unsigned long file_size = payload[1] | payload[2] << 8 | payload[3] << 16 | (unsigned long)payload[4] << 24;
+
+    received_size += length - 9;
+    if (received_size >= file_size) {
+        answer(received_size == announced_size ? 200 : 400, 255, "{\"state\":\"ready\",\"message\":\"\"}");
+        received_size = 0;
+    }
 }
 
 /* Data[0] is the report ID, then one frame; a frame that is not whole or not valid is dropped. */
@@ -180,12 +223,16 @@ int WriteDeviceOutput(void *DevHandle, uint8_t *Data, uint64_t length)
         pthread_mutex_unlock(&lock);
         return 0;
     }
-    if (length >= 7 && frame[0] == 0x5A && frame[1] == 0xA5 && frame[2] == 0x01) {
+    if (length >= 7 && frame[0] == 0x5A && frame[1] == 0xA5) {
         payload = frame[3] | (frame[4] << 8);
         if (payload + 7 <= length && payload <= FRAME_SIZE && checksum(frame + 5, payload) == frame[5 + payload]) {
-            memcpy(request, frame + 5, payload);
-            request[payload] = '\0';
-            answer_command(request);
+            if (frame[2] == 0x01) {
+                memcpy(request, frame + 5, payload);
+                request[payload] = '\0';
+                answer_command(request);
+            } else if (frame[2] == 0x02 && payload >= 9) {
+                take_block(frame + 5, payload);
+            }
         }
     }
     pthread_mutex_unlock(&lock);

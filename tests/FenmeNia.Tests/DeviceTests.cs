@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
@@ -8,7 +9,7 @@ namespace FenmeNia.Tests
     /// <summary>
     /// Runs against the stand-in device (libEldeVel.so) and devcon beside the assemblies; they and
     /// the environment that sets them up are shared, so these tests run one at a time, and each
-    /// closes the device it opened, since its reader thread would keep the process alive.
+    /// closes the device it opened, which drops the replies that the stand-in still holds.
     /// </summary>
     [CollectionDefinition(nameof(DeviceTests), DisableParallelization = true)]
     [Collection(nameof(DeviceTests))]
@@ -30,7 +31,7 @@ namespace FenmeNia.Tests
         public void Dispose()
         {
             device.CloseDevice();
-            foreach (string name in new[] { "ELDEVEL_PRODUCT", "ELDEVEL_FIRMWARE", "DEVCON_DEVICES" })
+            foreach (string name in new[] { "ELDEVEL_PRODUCT", "ELDEVEL_FIRMWARE", "ELDEVEL_DELAY_MS", "DEVCON_DEVICES" })
             {
                 Environment.SetEnvironmentVariable(name, null);
             }
@@ -42,6 +43,7 @@ namespace FenmeNia.Tests
             Environment.SetEnvironmentVariable("ELDEVEL_FIRMWARE", "PELRAVEL_P13_v12");
 
             Assert.True(device.Init(0, "P13"));
+            Assert.True(device.Thread_ReadInput.IsBackground);
             Assert.True(device.Get_Conn(out Class_P13_Coreliquid.P13ResponsePacket packet));
 
             Assert.Equal(200, packet.Header.httpStatusCode);
@@ -56,6 +58,28 @@ namespace FenmeNia.Tests
 
             Assert.False(device.Init(0, "P13"));
             Assert.Equal(IntPtr.Zero, (IntPtr)device.device);
+        }
+
+        /// <summary>
+        /// Opening a handle takes longer than the 100 ms that a device call is first given, the
+        /// device answers the whole file only after the background reader has found nothing, and
+        /// the node name is not ASCII, so its bytes outnumber its characters.
+        /// </summary>
+        [Fact]
+        public void UpdateFile_OnASlowDevice_SendsTheWholeFileUnderItsName()
+        {
+            Environment.SetEnvironmentVariable("ELDEVEL_DELAY_MS", "300");
+            string file = Path.GetTempFileName();
+            File.WriteAllBytes(file, new byte[2500]);
+            try
+            {
+                Assert.True(device.Init(0, "P13"));
+                Assert.True(device.UpdateFile(file, "風扇_v12.img", "upg"));
+            }
+            finally
+            {
+                File.Delete(file);
+            }
         }
 
         [Fact]
