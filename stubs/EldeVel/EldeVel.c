@@ -24,6 +24,7 @@
 #define QUEUE_SIZE 16
 #define REPLY_DELAY_MS 50
 #define READ_WAIT_MS 100
+#define READY_JSON "{\"state\":\"ready\",\"message\":\"\"}"
 
 typedef struct { int open; } handle_t;
 
@@ -195,7 +196,7 @@ static void answer_command(const char *request)
     if (strcmp(cmd, "conn") == 0)
         snprintf(json, sizeof json, "{\"Model\":\"%s\",\"Version\":{\"Firmware\":\"%s\"}}", device_product, device_firmware);
     else
-        snprintf(json, sizeof json, "{\"state\":\"ready\",\"message\":\"\"}");
+        snprintf(json, sizeof json, READY_JSON);
     answer(status, atoi(seq + strlen("SeqNumber=")) + 1, json);
 }
 
@@ -206,7 +207,7 @@ static void take_block(const uint8_t *payload, size_t length)
 
     received_size += length - 9;
     if (received_size >= file_size) {
-        answer(received_size == announced_size ? 200 : 400, 255, "{\"state\":\"ready\",\"message\":\"\"}");
+        answer(received_size == announced_size ? 200 : 400, 255, READY_JSON);
         received_size = 0;
     }
 }
