@@ -1187,9 +1187,6 @@ namespace FenmeNia
 
                         this.IsConnected_4490 = true;
 
-                        byte[] inReportBuffer = new byte[2];
-                        inReportBuffer[1] = 0x01;
-
                         this.Timer_Controllable.Change(10000, -1);
                         break;// on break
                     }

@@ -96,8 +96,6 @@ namespace FenmeNia
 
             if (device_Input != IntPtr.Zero)
             {
-                nint devicePtr = device_Input;
-
                 // 關閉讀取執行緒
                 Thread_ReadInput_Stop();
 
@@ -107,8 +105,6 @@ namespace FenmeNia
 
             if (device != IntPtr.Zero)
             {
-                nint devicePtr = device;
-
                 ret &= BrisaRen._HID_Basic.CloseDevice(device);
                 device = IntPtr.Zero;
             }
@@ -216,7 +212,6 @@ namespace FenmeNia
         {
             packet = new P13ResponsePacket();
 
-            var response2 = new TransportedResponse();
             string responsePacket = "";
 
             bool ret = true;
@@ -279,7 +274,6 @@ namespace FenmeNia
         public bool Set_Transport(TransportRequest transportRequest, out P13ResponsePacket packet)
         {
             packet = new P13ResponsePacket();
-            var response2 = new TransportedResponse();
             string responsePacket = "";
 
             bool ret = true;
@@ -395,11 +389,9 @@ namespace FenmeNia
                     // 格式化数据
                     UInt32 transportLen = ProtocolFormat.transport_format(ref protocolTransport, buffer, (UInt32)buffer.Length);
                     
-                    // 保證 byte[] data 非 null
-                    byte[] data = buffer; // 只要是 byte[] 就好
-                    byte[] buffer2 = new byte[data.Length + 1];
+                    byte[] buffer2 = new byte[buffer.Length + 1];
                     //====================== 補 1 byte的0 =========================
-                    Array.Copy(data, 0, buffer2, 1, data.Length);
+                    Array.Copy(buffer, 0, buffer2, 1, buffer.Length);
 
 
                     if (transportLen > 0)
@@ -587,15 +579,12 @@ namespace FenmeNia
 
             if (ret2 > 0)
             {
-                // 保證 byte[] data 非 null
-                byte[] data = requestBuffer2; // 只要是 byte[] 就好
                 byte[] buffer = new byte[1025];
 
                 // Array.Copy 會把 requestBuffer2 的前 1024 byte 拷貝到 buffer 的位置1~1024
-                Array.Copy(data, 0, buffer, 1, buffer.Length  - 1);
+                Array.Copy(requestBuffer2, 0, buffer, 1, buffer.Length  - 1);
                 if (device != IntPtr.Zero)
                 {
-                    nint devicePtr = device;
                     ret = P13_Write(buffer, (ulong)buffer.Length);
                 }
             }
@@ -655,7 +644,7 @@ namespace FenmeNia
             ConsoleWriteLine(BitConverter.ToString(responseBuffer.buf));
             if (ret)
             {
-                responseBuf = Encoding.UTF8.GetString(responseBuffer.buf, 0, (int)responseBuffer.buf_len);
+                responseBuf = Encoding.UTF8.GetString(responseBuffer.buf, 0, responseBuffer.buf_len);
             }
            
             return ret;
@@ -665,7 +654,6 @@ namespace FenmeNia
         public bool SetCmdAndGetCmd(P13RequestPacket requset, out P13ResponsePacket packet)
         {
             packet = new P13ResponsePacket();
-            var response2 = new TransportedResponse();
             string responsePacket = "";
 
             bool ret = true;
@@ -729,7 +717,6 @@ namespace FenmeNia
                 {
                     if (device_Input != IntPtr.Zero)
                     {
-                        nint devicePtr = device_Input;
                         string responseBuf = "";
                         ret = protocol_format_read_background(out responseBuf);
                         if (!ret) { continue; }
@@ -896,8 +883,6 @@ namespace FenmeNia
                     UseShellExecute = false,        // 不使用操作系統Shell執行程序
                 }
             };
-            LogWriter logWriter;
-            logWriter = new LogWriter("FenmeNia.log");
             output.StartInfo.FileName = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), @"upgcmd\upgcmd.exe");
             output.StartInfo.Arguments = arg;
             output.StartInfo.CreateNoWindow = true;
@@ -928,7 +913,6 @@ namespace FenmeNia
             };
 
             // 根據操作系統是否為64位來設置devcon的路徑
-            string baseDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             if (Environment.Is64BitOperatingSystem)
             {
                 process.StartInfo.FileName = Path.Combine(

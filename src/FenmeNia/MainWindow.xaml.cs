@@ -142,9 +142,7 @@ namespace FenmeNia
             string[] arr = Environment.GetCommandLineArgs();
             int indexV = Array.IndexOf<string>(arr, "-v");
             int indexF = Array.IndexOf<string>(arr, "-f");
-            int indexT = Array.IndexOf<string>(arr, "-t");
-            // Either -v or -f selects silent mode; -t is read here but only takes effect inside
-            // CheckUpdate.
+            // Either -v or -f selects silent mode; -t takes effect only inside CheckUpdate.
             bool isGuiMode = (indexV == -1) && (indexF == -1);
             
             // Always start detection worker to monitor device connection
@@ -218,7 +216,6 @@ namespace FenmeNia
         {
             int indexV = Array.IndexOf<string>(pargs, "-v");
             int indexF = Array.IndexOf<string>(pargs, "-f");
-            int indexT = Array.IndexOf<string>(pargs, "-t");
             bool isGuiMode = (indexV == -1) && (indexF == -1);
 
             if (FWUpdateWorker_FW.IsBusy)
