@@ -162,9 +162,9 @@ namespace FenmeNia
         public static readonly Dictionary<string, VIDPID>
             Dictionary_SupportVidPid = new Dictionary<string, VIDPID>()
             {
-                { "4490_INTEL",     new VIDPID( 3504, 26938 )},
-                { "4490_AMD",       new VIDPID( 3504, 34015 )},
-                { "4490_AMD21",     new VIDPID( 3504, 62778 )}
+                { "4490_INTEL",     new VIDPID( USB_VID, USB_PID )},
+                { "4490_AMD",       new VIDPID( USB_VID, 34015 )},
+                { "4490_AMD21",     new VIDPID( USB_VID, 62778 )}
             };
 
         public class VIDPID
@@ -629,7 +629,7 @@ namespace FenmeNia
         /// <param name="enterRescueMode"></param>
         public void ResetN9H26(bool enterRescueMode = false)
         {
-            var devHandle = HID_Basic.openMyDevice_Overlapped(3504, 118, 0, 0, 1);
+            var devHandle = HID_Basic.openMyDevice_Overlapped(USB_VID, 118, 0, 0, 1);
 
             if (devHandle != IntPtr.Zero)
             {

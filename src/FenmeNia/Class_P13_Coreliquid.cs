@@ -142,7 +142,7 @@ namespace FenmeNia
             var upgrade = new P13RequestPacket
             {
                 cmd = "reboot",
-                SeqNumber = 106,
+                SeqNumber = (int)P13CommandSeqNumber.Reboot,
                 body = new RebootRequest { enable = true }
             };
             string packet = upgrade.ToString();
@@ -160,7 +160,7 @@ namespace FenmeNia
             var upgrade = new P13RequestPacket
             {
                 cmd = "conn",
-                SeqNumber = 100,
+                SeqNumber = (int)P13CommandSeqNumber.Conn,
             };
             string packetStr = upgrade.ToString();
 
@@ -187,7 +187,7 @@ namespace FenmeNia
             var connRequest = new P13RequestPacket
             {
                 cmd = "conn",
-                SeqNumber = 100,
+                SeqNumber = (int)P13CommandSeqNumber.Conn,
             };
             string requestStr = connRequest.ToString();
 
@@ -218,7 +218,7 @@ namespace FenmeNia
             var forceUpgradeRequest = new P13RequestPacket
             {
                 cmd = "upgrade",
-                SeqNumber = 108,
+                SeqNumber = (int)P13CommandSeqNumber.ForceUpgrade,
                 body = new
                 {
                     enable = true
@@ -251,7 +251,7 @@ namespace FenmeNia
             var request = new P13RequestPacket
             {
                 cmd = "extendedDisplay",
-                SeqNumber = 110,
+                SeqNumber = (int)P13CommandSeqNumber.ExtendedDisplay,
                 body = requestBody
             };
 
@@ -264,7 +264,7 @@ namespace FenmeNia
             var request = new P13RequestPacket
             {
                 cmd = "realtimeDisplay",
-                SeqNumber = 112,
+                SeqNumber = (int)P13CommandSeqNumber.RealtimeDisplay,
                 body = requestBody
             };
 
@@ -280,7 +280,7 @@ namespace FenmeNia
             var transportPack = new P13RequestPacket
             {
                 cmd = "transport",
-                SeqNumber = 102,
+                SeqNumber = (int)P13CommandSeqNumber.Transport,
                 body = transportRequest
             };
             string packetStr = transportPack.ToString();
@@ -309,7 +309,7 @@ namespace FenmeNia
             var transportedPack = new P13RequestPacket
             {
                 cmd = "transported",
-                SeqNumber = 104,
+                SeqNumber = (int)P13CommandSeqNumber.Transported,
                 body = transportedRequest
             };
             string packetStr = transportedPack.ToString();
@@ -699,7 +699,7 @@ namespace FenmeNia
                 string requestBuf_dispose = new P13RequestPacket
                 {
                     cmd = "conn",
-                    SeqNumber = 100,
+                    SeqNumber = (int)P13CommandSeqNumber.Conn,
                 }.ToString();
                 protocol_format_write(requestBuf_dispose);
                 protocol_format_write(requestBuf_dispose);

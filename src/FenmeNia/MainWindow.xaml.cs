@@ -194,7 +194,7 @@ namespace FenmeNia
                             CRegistry.SetKeyValue("", "UpdateFW", IsFWUpdateSuccess_FW, Microsoft.Win32.RegistryValueKind.String);
                         }
                         // Pauses 2000 ms before the process exits.
-                        Thread.Sleep(0x7d0);
+                        Thread.Sleep(2000);
                     }
                 }
             }
@@ -541,7 +541,7 @@ namespace FenmeNia
 
             // Example progress: 5, then 15 after the driver step, 30 after Set_ForceUpgrade, plus
             // 15 per poll, plus 30 after flashing, then 1 per half-second check.
-            ProgressBar_Count = 05;
+            ProgressBar_Count = 5;
             Class_P13_Coreliquid.DriverInstall_P13();
             ProgressBar_Count = ProgressBar_Count + 10;
 
@@ -598,7 +598,7 @@ namespace FenmeNia
                 }
                 // Checks every 500 ms; if 20 seconds pass without a match, IsFWUpdateSuccess_FW
                 // stays false.
-                Thread.Sleep(0x1f4);
+                Thread.Sleep(500);
             }
         }
 
@@ -632,7 +632,7 @@ namespace FenmeNia
                         break;
                     }
                 }
-                Thread.Sleep(0x1f4);
+                Thread.Sleep(500);
             }
             Thread.Sleep(3000);
         }
@@ -682,10 +682,10 @@ namespace FenmeNia
             ushort ver = 0;
             
             // Get VID and PID from the supported list using model name
-            ushort expectedVID = 0x33C3;  // Default
+            ushort expectedVID = Class_P13_Coreliquid.VID;  // Default
             // The defaults apply when the config has no model name or the model is not in
             // Dictionary_SupportVidPid.
-            ushort expectedPID = 0x0E02;  // Default
+            ushort expectedPID = Class_P13_Coreliquid.PID;  // Default
             
             if (!string.IsNullOrEmpty(IniModelName) && 
                 Class_P13_Coreliquid.Dictionary_SupportVidPid.ContainsKey(IniModelName))
@@ -708,7 +708,7 @@ namespace FenmeNia
                         P13ConnectChanged(true);
                     }
                 }
-                Thread.Sleep(0x3e8);
+                Thread.Sleep(1000);
             }
         }
 
