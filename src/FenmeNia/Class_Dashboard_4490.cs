@@ -212,7 +212,7 @@ namespace FenmeNia
         const int HMI_PACKET_SIZE = 1024;
 
         System.Threading.TimerCallback callback;
-        System.Threading.Timer Timer_5s;
+        System.Threading.Timer Timer_ReConnect;
 
         System.Threading.TimerCallback callback_Controllable;
         System.Threading.Timer Timer_Controllable;
@@ -1198,24 +1198,24 @@ namespace FenmeNia
 
         public void Timer_ReConnect_Start()
         {
-            if (Timer_5s != null) Timer_5s.Dispose();
+            if (Timer_ReConnect != null) Timer_ReConnect.Dispose();
             if (Timer_Controllable != null) Timer_Controllable.Dispose();
 
             // 1s
         
             callback = new System.Threading.TimerCallback(Timer_ReConnect_Task);
-            Timer_5s = new System.Threading.Timer(callback, null, 1000, 1000);
+            Timer_ReConnect = new System.Threading.Timer(callback, null, 1000, 1000);
 
             callback_Controllable = new System.Threading.TimerCallback(Timer_Controllable_Task);
             Timer_Controllable = new System.Threading.Timer(callback_Controllable, null, -1, -1);
         }
         public void Timer_ReConnect_Stop()
         {
-            if (Timer_5s != null)
+            if (Timer_ReConnect != null)
             {
-                Timer_5s.Change(-1, -1);
-                Timer_5s.Dispose();
-                Timer_5s = null;
+                Timer_ReConnect.Change(-1, -1);
+                Timer_ReConnect.Dispose();
+                Timer_ReConnect = null;
                 System.Threading.Thread.Sleep(1);
             }
         }

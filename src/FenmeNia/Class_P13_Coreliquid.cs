@@ -139,13 +139,13 @@ namespace FenmeNia
         public bool Set_Reboot()
         {
             bool ret = true;
-            var upgrade = new P13RequestPacket
+            var rebootRequest = new P13RequestPacket
             {
                 cmd = "reboot",
                 SeqNumber = (int)P13CommandSeqNumber.Reboot,
                 body = new RebootRequest { enable = true }
             };
-            string packet = upgrade.ToString();
+            string packet = rebootRequest.ToString();
             ret &= protocol_format_write(packet);
             return ret;
         }
@@ -157,15 +157,15 @@ namespace FenmeNia
             string responsePacket = "";
 
             bool ret = true;
-            var upgrade = new P13RequestPacket
+            var connRequest = new P13RequestPacket
             {
                 cmd = "conn",
                 SeqNumber = (int)P13CommandSeqNumber.Conn,
             };
-            string packetStr = upgrade.ToString();
+            string packetStr = connRequest.ToString();
 
             ret &= protocol_format_write(packetStr);
-            ret &= WaitForResponse(upgrade.SeqNumber + 1, out responsePacket);
+            ret &= WaitForResponse(connRequest.SeqNumber + 1, out responsePacket);
 
             if (ret)
             {

@@ -602,7 +602,7 @@ namespace FenmeNia
             }
         }
 
-        private void UpdateTask_FWQQQ(object sender, DoWorkEventArgs e)
+        private void UpdateTask_4490(object sender, DoWorkEventArgs e)
         {
             bool ret = true;
 
